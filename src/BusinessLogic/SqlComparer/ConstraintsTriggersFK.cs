@@ -1,0 +1,104 @@
+namespace MetadataCompare.BusinessLogic.SqlComparer
+{
+    using System.Collections.Generic;
+    using System.Data.OleDb;
+    using System.IO;
+
+    public class ConstraintsTriggersFK : BaseSqlComparer
+    {
+        private const string sqlDependantObjects = @"
+select o.id, o.name parent_name, c.name, c.xtype
+from sysobjects o WITH (NOLOCK)
+inner join sysobjects c WITH (NOLOCK) on c.parent_obj = o.id
+WHERE c.xtype in ('C', 'TR', 'F')
+and o.name not like 'dtproperties' 
+and o.name not like 'sysdiagrams' 
+and objectproperty( o.id, N'IsMSShipped' ) = 0
+order by o.name, o.id, c.name asc";
+
+        public override void QueryData(GlobalState state, StreamWriter sourceLogWriter, StreamWriter targetLogWriter)
+        {
+            RunInParallel(
+                () => { this.GetDependantObjets(state.Source, sourceLogWriter); },
+                () => { this.GetDependantObjets(state.Target, targetLogWriter); }
+            );
+        }
+
+        public override bool Compare(GlobalState state)
+        {
+            // wait untill ready
+            state.Source.ChildObjets.Ready.WaitOne();
+            state.Target.ChildObjets.Ready.WaitOne();
+
+            bool ok = true;
+            // loop
+            foreach (var uid in state.Source.ChildObjets)
+            {
+                HashSet<string> listTargetValues;
+                if (state.Target.ChildObjets.TryGetValue(uid.Key, out listTargetValues))
+                {
+                    bool match = true;
+
+                    foreach (string value in uid.Value)
+                    {
+                        if (!listTargetValues.Contains(value))
+                        {
+                            ok &= Logger.CompareResult(state, uid.Key, false, value);
+                            match = false;
+                        }
+                    }
+                    if (match)
+                    {
+                        ok &= Logger.CompareResult(state, uid.Key, true, null);
+                    }
+                }
+            }
+            return ok;
+        }
+
+        private void GetDependantObjets(DatabaseState dbState, StreamWriter logWriter)
+        {
+            using (OleDbConnection conn = new OleDbConnection(dbState.Conn))
+            {
+                conn.Open();
+
+                using (OleDbCommand cmd = new OleDbCommand(sqlDependantObjects, conn))
+                {
+                    Config.ConfigureCommand(cmd);
+                    using (OleDbDataReader rd = cmd.ExecuteReader())
+                    {
+                        var fieldOrd = WriteHeaders(logWriter, rd);
+
+                        while (rd.Read())
+                        {
+                            WriteRecords(logWriter, fieldOrd, rd, dbState);
+
+                            int id = GetInt32(rd, "id");
+
+                            string parentTableName;
+                            if (!dbState.Tables.TryGetValue(id, out parentTableName))
+                            {
+                                parentTableName = GetString(rd, "parent_name");
+                            }
+
+                            string name = GetString(rd, "name");
+                            string xType = GetString(rd, "xtype");
+
+                            // Add DependantObjets
+                            HashSet<string> listDependantObjets;
+                            if (!dbState.ChildObjets.TryGetValue(parentTableName, out listDependantObjets))
+                            {
+                                listDependantObjets = new HashSet<string>();
+                                dbState.ChildObjets[parentTableName] = listDependantObjets;
+                            }
+
+                            listDependantObjets.Add(name + " (" + xType + ")");
+                        }
+                    }
+                }
+            }
+
+            dbState.ChildObjets.Ready.Set();
+        }
+    }
+}
