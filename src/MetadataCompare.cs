@@ -72,6 +72,7 @@ namespace MetadataCompare
 				{
 					sourceConn = System.Configuration.ConfigurationManager.ConnectionStrings["Source"].ConnectionString;
 					targetConn = System.Configuration.ConfigurationManager.ConnectionStrings["Target"].ConnectionString;
+					path = Path.GetFullPath(".") + @"\";
 				}
 				catch (Exception)
 				{

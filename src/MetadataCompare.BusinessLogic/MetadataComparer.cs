@@ -107,6 +107,7 @@ WHERE db.dbid = DB_ID()";
                     comparers.Add(new LinkedServers());
                     comparers.Add(new DtsPackages());
                 }
+                var queriesDone = new CountdownEvent(comparers.Count);
                 foreach (var comparer in comparers)
                 {
                     ThreadPool.QueueUserWorkItem(obj =>
@@ -119,6 +120,7 @@ WHERE db.dbid = DB_ID()";
                                                          {
                                                              thisComparer.QueryData(thisState, sourceLogWriter, targetLogWriter);
                                                          }
+                                                         queriesDone.Signal();
                                                      }
                         );
                 }
@@ -134,6 +136,8 @@ WHERE db.dbid = DB_ID()";
                     comparer.Compare(state);
                     Logger.WriteLine(state, "");
                 }
+                // Let the comparers finish their logs (Rows counts on after its comparison may end)
+                queriesDone.Wait();
                 Logger.WriteSummary(state);
 
             }

@@ -1,0 +1,81 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace MetadataCompare.Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void OutputPathThatCannotBeResolvedIsRefused()
+        {
+            var run = new Run(null, Run.Root, "s", "db", "u", "p", "s", "db", "u", "p", "");
+            Assert.Contains("Incorrect outputPath:  (", run.Output);
+            Assert.DoesNotContain("Connecting", run.Output);
+        }
+
+        [Fact]
+        public void UnknownDatabaseStopsAtTheSourceConnection()
+        {
+            var run = Run.Compare(Run.Server1, "Nowhere", Run.Server1, "SalesQA");
+            Assert.Contains("Error connection to source: Cannot open database \"Nowhere\"", run.Output);
+            Assert.DoesNotContain("Connecting to target", run.Output);
+            Assert.Null(run.Result);
+        }
+
+        [Fact]
+        public void WithoutArgumentsTheConfiguredDatabasesAreComparedIntoTheCurrentFolder()
+        {
+            string folder = Run.NewFolder();
+            CopyServer(Run.Server1, Path.Combine(folder, "stubs", "SampleServer", "Server1"));
+            var run = new Run(folder, folder);
+            Assert.Equal("Missing In Target", run.Outcome("Tables", "[dbo].[AuditLog]"));
+            Assert.True(File.Exists(Path.Combine(folder, "Source", "Sales.Tables.txt")));
+            Assert.True(File.Exists(Path.Combine(folder, "Target", "SalesQA.Tables.txt")));
+        }
+
+        [Fact]
+        public void InstallLeavesOutIndexesConstraintsRowsAndNonClusteredPrimaryKeys()
+        {
+            var run = Run.Compare(Run.Server1, "Sales", Run.Server1, "SalesQA", "Install");
+            Assert.Null(run.Section("Indexes"));
+            Assert.Null(run.Section("ConstraintsTriggersFK"));
+            Assert.Null(run.Section("Rows"));
+            Assert.Null(run.Outcome("PrimaryKey", "[dbo].[Customers]"));
+            Assert.Equal("OK", run.Outcome("PrimaryKey", "[dbo].[Orders]"));
+        }
+
+        [Fact]
+        public void NoCountTrustsTheMetadataRowCounts()
+        {
+            var run = Run.Compare(Run.Server1, "Sales", Run.Server1, "SalesQA", "NoCount");
+            Assert.Equal("Rows don't match (Source Metadata)", run.Outcome("Rows", "[dbo].[Products]"));
+            Assert.False(File.Exists(Path.Combine(run.ResultFolder, "Source", "Sales.Rows_Count.txt")));
+        }
+
+        [Fact]
+        public void ServerAtCompatibility70UsesItsOwnQueries()
+        {
+            string server = Run.NewFolder();
+            CopyServer(Run.Server1, server);
+            Process.Start("sqlite3", "\"" + Path.Combine(server, "master.db") + "\" \"update sysdatabases set cmptlevel = 70\"").WaitForExit();
+
+            var run = Run.Compare(server, "Sales", server, "master");
+
+            Assert.Contains("Done", run.Output);
+            Assert.Equal("Missing In Target", run.Outcome("Tables", "[dbo].[Customers]"));
+            Assert.Equal("OK", run.Outcome("LinkedServers", "ARCHIVE"));
+            // sqlLinkedServers7 knows no rpc flag: ARCHIVE, without rpc on this server, reads as 1
+            Assert.Matches(@"ARCHIVE +\| +1\| +1\|", File.ReadAllText(Path.Combine(run.ResultFolder, "Source", "Sales.LinkedServers.txt")));
+        }
+
+        private static void CopyServer(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string file in Directory.GetFiles(from, "*.db"))
+            {
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            }
+        }
+    }
+}
