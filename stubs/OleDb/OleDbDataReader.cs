@@ -1,5 +1,5 @@
 // Stand-in for the OLE DB provider's data reader, off Windows only (see OleDbConnection.cs and README.md).
-// It reads SQLite's rows and describes the columns as SQL Server would: text with its declared size, numbers with their precision.
+// It reads SQLite's rows and describes their columns for the logs' headers.
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
@@ -68,10 +68,9 @@ namespace System.Data.OleDb
             table.Columns.Add("NumericPrecision", typeof(int));
             for (int i = 0; i < reader.FieldCount; i++)
             {
-                string typeName = reader.GetDataTypeName(i);
-                Match size = Regex.Match(typeName, @"\((\d+)\)");
-                bool text = Regex.IsMatch(typeName, "char|text|sysname", RegexOptions.IgnoreCase);
-                table.Rows.Add(reader.GetName(i), text ? typeof(string) : typeof(int), size.Success ? int.Parse(size.Groups[1].Value) : 128, 10);
+                // SQLite gives the declared type without its size: text is taken as sysname (128), numbers as int (10)
+                bool text = Regex.IsMatch(reader.GetDataTypeName(i), "char|text|sysname", RegexOptions.IgnoreCase);
+                table.Rows.Add(reader.GetName(i), text ? typeof(string) : typeof(int), 128, 10);
             }
             return table;
         }
