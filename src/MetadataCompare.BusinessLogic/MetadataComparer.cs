@@ -136,7 +136,7 @@ WHERE db.dbid = DB_ID()";
                     comparer.Compare(state);
                     Logger.WriteLine(state, "");
                 }
-                // Let the comparers finish their logs (Rows counts on after its comparison may end)
+                // Let the comparers finish their logs: Rows may still be counting after its comparison ends
                 queriesDone.Wait();
                 Logger.WriteSummary(state);
 
