@@ -68,6 +68,8 @@ namespace MetadataCompare.Tests
             Assert.Equal("OK", Outcome("Privileges", "[dbo].[Customers]"));
             Assert.Equal("Missing In Target", Outcome("Privileges", "[dbo].[Orders]"));
             Assert.Contains("\t   grantor dbo -> grantee app_user (type GRANT privilege INSERT)", Sales.Value.Section("Privileges"));
+            // a column grant lists the table's last column too
+            Assert.Contains("\t   grantor dbo -> grantee app_user (type GRANT privilege UPDATE (Total, Note))", Sales.Value.Section("Privileges"));
         }
 
         [Fact]
@@ -83,6 +85,10 @@ namespace MetadataCompare.Tests
             Assert.Equal("OK", Outcome("Indexes", "[dbo].[Customers]"));
             Assert.Equal("Index Definition (IX_Orders_Customer)", Outcome("Indexes", "[dbo].[Orders]"));
             Assert.Equal("Missing Indexes (IX_Products_Sku)", Outcome("Indexes", "[dbo].[Products]"));
+            // Products keeps IX_Products_ProductId, and is not OK all the same
+            Assert.Single(Sales.Value.Section("Indexes"), l => l.StartsWith(" [dbo].[Products] "));
+            // the sort order is read by key position: Total is column 3 and key 1
+            Assert.Contains("Total DESC, CustomerId", Sales.Value.Section("Indexes"));
         }
 
         [Fact]
@@ -100,6 +106,7 @@ namespace MetadataCompare.Tests
             Assert.Equal("Rows don't match (Count(*))", Outcome("Rows", "[dbo].[Orders]"));
             // Products' metadata says 5, the count finds the target's 2
             Assert.Equal("5", Outcome("Rows", "[dbo].[Products]"));
+            Assert.Equal("Rows don't match (Count(*))", Outcome("Rows", "[archive].[OrderHistory]"));
         }
     }
 

@@ -15,6 +15,8 @@ namespace System.Data.OleDb
             Rewrite(@"\bWITH\s*\(\s*NOLOCK\s*\)", ""),
             Rewrite(@"\b(master|msdb)\.(dbo)?\.", "$1."),
             Rewrite(@"(\[dbo\]|\bdbo)\.", ""),
+            // a user table of another schema is held as the SQLite table named "<schema>.<table>"
+            Rewrite(@"\[([^\]]+)\]\.\[", "[$1."),
             Rewrite(@"\bsys\.(\w+)", "sys_$1"),
             Rewrite(@"(?<![\w'])N'", "'"),
             Rewrite(@"\bconvert\s*\(\s*\w+\s*(\(\s*\d+\s*\))?\s*,", "("),

@@ -164,7 +164,7 @@ order by o.name, o.id, grantor, grantee, [type], privilege";
                                     {
                                         HashSet<string> listColumns = new HashSet<string>();
 
-                                        for (int i = 1; i < Math.Min(columns.Count, bitmap.Length); i++)
+                                        for (int i = 1; i < Math.Min(columns.Count + 1, bitmap.Length); i++)
                                         {
                                             if ((!bitmap[0] && bitmap[i]) || (bitmap[0] && !bitmap[i]))
                                             {

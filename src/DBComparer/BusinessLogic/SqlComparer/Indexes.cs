@@ -28,7 +28,7 @@ and i.status & 64 <> 64 --statistics
 order by user_name(o.uid), o.name, i.name, k.keyno, c.name";
 
         private const string sqlIndexKeys80 = @"
-select o.id, user_name(o.uid) parent_schema, o.name parent_name, i.name index_name, c.name, k.keyno, INDEXKEY_PROPERTY(k.id, k.indid, k.colid,'IsDescending') isDescending, cast(null as nvarchar(4000)) filter_definition 
+select o.id, user_name(o.uid) parent_schema, o.name parent_name, i.name index_name, c.name, k.keyno, INDEXKEY_PROPERTY(k.id, k.indid, k.keyno,'IsDescending') isDescending, cast(null as nvarchar(4000)) filter_definition 
 from dbo.sysobjects o WITH (NOLOCK)
 inner join dbo.sysindexes i WITH (NOLOCK) on i.id = o.id 
 inner join dbo.sysindexkeys k WITH (NOLOCK) on  k.id = i.id and i.indid = k.indid
@@ -44,7 +44,7 @@ and i.status & 64 <> 64 --statistics
 order by user_name(o.uid), o.name, i.name, k.keyno, c.name";
 
         private const string sqlIndexKeys100 = @"
-select o.id, OBJECT_SCHEMA_NAME(o.id, DB_ID()) parent_schema,  o.name parent_name, i.name index_name, c.name, k.keyno, INDEXKEY_PROPERTY(k.id, k.indid, k.colid,'IsDescending') isDescending, f.filter_definition
+select o.id, OBJECT_SCHEMA_NAME(o.id, DB_ID()) parent_schema,  o.name parent_name, i.name index_name, c.name, k.keyno, INDEXKEY_PROPERTY(k.id, k.indid, k.keyno,'IsDescending') isDescending, f.filter_definition
 from dbo.sysobjects o WITH (NOLOCK)
 inner join dbo.sysindexes i WITH (NOLOCK) on i.id = o.id 
 inner join dbo.sysindexkeys k WITH (NOLOCK) on  k.id = i.id and i.indid = k.indid
@@ -119,6 +119,7 @@ order by OBJECT_SCHEMA_NAME(o.id, DB_ID()), o.name, i.name, k.keyno, c.name";
                             if (!targetDetails.TryGetValue(item.Key, out string targetDef))
                             {
                                 ret &= Logger.CompareResult(state, srcDetail.Value, "Missing Indexes (" + item.Key + ")");
+                                passed = false;
                                 continue;
                             }
 
