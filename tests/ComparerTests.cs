@@ -77,6 +77,11 @@ namespace MetadataCompare.Tests
         {
             Assert.Equal("OK", Outcome("Code", "[dbo].[usp_Import] PC"));
             Assert.Equal("Missing In Target", Outcome("Code", "[dbo].[fn_Parse] FS"));
+            // procedures, views and triggers are code too; the system's dt_ procedures are not compared
+            Assert.Equal("OK", Outcome("Code", "[dbo].[usp_GetOrders] P "));
+            Assert.Equal("OK", Outcome("Code", "[dbo].[vCustomerOrders] V "));
+            Assert.Equal("Missing In Target", Outcome("Code", "[dbo].[TR_Orders_Audit] TR"));
+            Assert.Null(Outcome("Code", "[dbo].[dt_verstamp006] P "));
         }
 
         [Fact]

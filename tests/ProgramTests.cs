@@ -43,6 +43,18 @@ namespace MetadataCompare.Tests
             Assert.Null(run.Section("Rows"));
             Assert.Null(run.Outcome("PrimaryKey", "[dbo].[Customers]"));
             Assert.Equal("OK", run.Outcome("PrimaryKey", "[dbo].[Orders]"));
+            Assert.Null(run.Outcome("Code", "[dbo].[TR_Orders_Audit] TR"));
+        }
+
+        [Fact]
+        public void AQueryThatFailsEndsTheRunWithItsErrorInTheResult()
+        {
+            string server = ChangedServer("Sales", "alter table sysprotects drop column grantor");
+
+            var run = Run.Compare(server, "Sales", server, "SalesQA");
+
+            Assert.Contains("Error in Privileges: SQLite Error 1: 'no such column: p.grantor'", run.Output);
+            Assert.Contains("SqliteException (0x80004005): SQLite Error 1: 'no such column: p.grantor'", run.Result);
         }
 
         [Fact]
@@ -56,9 +68,7 @@ namespace MetadataCompare.Tests
         [Fact]
         public void ServerAtCompatibility70UsesItsOwnQueries()
         {
-            string server = Run.NewFolder();
-            CopyServer(Run.Server1, server);
-            Process.Start("sqlite3", "\"" + Path.Combine(server, "master.db") + "\" \"update sysdatabases set cmptlevel = 70\"").WaitForExit();
+            string server = ChangedServer("master", "update sysdatabases set cmptlevel = 70");
 
             var run = Run.Compare(server, "Sales", server, "master");
 
@@ -67,6 +77,15 @@ namespace MetadataCompare.Tests
             Assert.Equal("OK", run.Outcome("LinkedServers", "ARCHIVE"));
             // sqlLinkedServers7 knows no rpc flag: ARCHIVE, without rpc on this server, reads as 1
             Assert.Matches(@"ARCHIVE +\| +1\| +1\|", File.ReadAllText(Path.Combine(run.ResultFolder, "Source", "Sales.LinkedServers.txt")));
+        }
+
+        // A copy of Server1 in which sql has been run on the database db.
+        private static string ChangedServer(string db, string sql)
+        {
+            string server = Run.NewFolder();
+            CopyServer(Run.Server1, server);
+            Process.Start("sqlite3", "\"" + Path.Combine(server, db + ".db") + "\" \"" + sql + "\"").WaitForExit();
+            return server;
         }
 
         private static void CopyServer(string from, string to)

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.OleDb;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading;
 
@@ -248,7 +249,14 @@ namespace MetadataCompare.BusinessLogic
                     threads[index++].Join();
                 }
             }
+            // A task that failed its last try fails the comparer's query, on the caller's thread
+            if (taskError != null)
+            {
+                ExceptionDispatchInfo.Capture(taskError).Throw();
+            }
         }
+
+        private Exception taskError;
 
         private void RetryTask(object state)
         {
@@ -265,7 +273,8 @@ namespace MetadataCompare.BusinessLogic
                 {
                     if (maxRetry == 0)
                     {
-                        throw;
+                        taskError = ex;
+                        return;
                     }
                     LogConsole.FastConsole.WriteLine(ex.GetType().Name + ": " + ex.Message);
                     LogConsole.FastConsole.WriteLine("Retrying...");

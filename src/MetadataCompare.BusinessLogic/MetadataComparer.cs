@@ -114,11 +114,26 @@ WHERE db.dbid = DB_ID()";
                                                      {
                                                          var thisState = state;
                                                          var thisComparer = comparer;
-                                                         thisComparer.OutputPath = outputPath;
-                                                         using (StreamWriter sourceLogWriter = thisComparer.GetSourceStreamWriter(thisState.Source))
-                                                         using (StreamWriter targetLogWriter = thisComparer.GetTargetStreamWriter(thisState.Target))
+                                                         try
                                                          {
-                                                             thisComparer.QueryData(thisState, sourceLogWriter, targetLogWriter);
+                                                             thisComparer.OutputPath = outputPath;
+                                                             using (StreamWriter sourceLogWriter = thisComparer.GetSourceStreamWriter(thisState.Source))
+                                                             using (StreamWriter targetLogWriter = thisComparer.GetTargetStreamWriter(thisState.Target))
+                                                             {
+                                                                 thisComparer.QueryData(thisState, sourceLogWriter, targetLogWriter);
+                                                             }
+                                                         }
+                                                         catch (Exception e)
+                                                         {
+                                                             // The comparison waits for this comparer's data, which will not come:
+                                                             // write the error into the Result file, as an error of the comparison is, and end the run
+                                                             lock (thisState.ResultLogWriter)
+                                                             {
+                                                                 FastConsole.WriteLine("Error in " + thisComparer.GetType().Name + ": " + e.Message);
+                                                                 thisState.ResultLogWriter.Write(e.ToString());
+                                                                 thisState.ResultLogWriter.Flush();
+                                                             }
+                                                             Environment.Exit(1);
                                                          }
                                                          queriesDone.Signal();
                                                      }

@@ -81,7 +81,8 @@ namespace System.Data.OleDb
             var users = Load("select uid, name from sysusers");
             var schemas = Load("select schema_id, name from sys_schemas");
             var owners = Load("select id, uid from sysobjects");
-            var objectIds = Load("select name, id from sysobjects");
+            // object_id takes a name of msdb too, which the rewrite of "msdb.dbo." leaves as "msdb.<name>"
+            var objectIds = Load("select name, id from sysobjects union all select 'msdb.' || name, id from msdb.sysobjects");
             var descending = Load("select id || ',' || indid || ',' || keyno, isdescending from sysindexkeys");
             var databaseIds = Load("select name, dbid from master.sysdatabases");
             var collations = Load("select name, collation from master.sysdatabases");

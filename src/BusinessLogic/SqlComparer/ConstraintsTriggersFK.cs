@@ -69,6 +69,8 @@ order by o.name, o.id, c.name asc";
                     {
                         var fieldOrd = WriteHeaders(logWriter, rd);
 
+                        // the parents' names come from Tables, which is loaded in parallel
+                        dbState.Tables.Ready.WaitOne();
                         while (rd.Read())
                         {
                             WriteRecords(logWriter, fieldOrd, rd, dbState);

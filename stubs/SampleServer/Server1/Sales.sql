@@ -12,6 +12,7 @@ insert into sysobjects values
     (105, 'vCustomerOrders', 1, 'V ', 'V ', 0, 0, 0), (106, 'vProductList', 1, 'V ', 'V ', 0, 0, 0),
     (107, 'usp_Import', 1, 'PC', 'PC', 0, 0, 0), (108, 'fn_Parse', 1, 'FS', 'FS', 0, 0, 0),
     (110, 'sysdiagrams', 1, 'U ', 'U ', 0, 0, 2), (111, 'OrderHistory', 8, 'U ', 'U ', 0, 0, 0),
+    (112, 'usp_GetOrders', 1, 'P ', 'P ', 0, 0, 0), (113, 'dt_verstamp006', 1, 'P ', 'P ', 0, 0, 0),
     (201, 'PK_Customers', 1, 'K ', 'PK', 101, 0, 0), (202, 'PK_Orders', 1, 'K ', 'PK', 102, 0, 0),
     (203, 'PK_Products', 1, 'K ', 'PK', 103, 0, 0), (204, 'CK_Customers_Email', 1, 'C ', 'C ', 101, 0, 0),
     (205, 'FK_Orders_Customers', 1, 'F ', 'F ', 102, 0, 0), (206, 'TR_Orders_Audit', 1, 'TR', 'TR', 102, 0, 0);

@@ -12,5 +12,3 @@ insert into spt_server_info values (18, 'COLLATION_SEQ', 'charset=iso_1 sort_ord
 insert into syslogins values ('sa', 'master', 1), ('app_login', 'Sales', 1), ('report_login', 'Sales', 1), ('old_login', 'Sales', 0),
     ('NT AUTHORITY\SYSTEM', 'master', 1), ('BUILTIN\Administrators', 'master', 1), ('##MS_AgentSigningCertificate##', 'master', 1);
 insert into sysservers values (0, 'SQL1', 1, 0), (1, 'REPORTS', 1, 1), (2, 'ARCHIVE', 0, 1), (3, 'LEGACY', 1, 1);
--- DtsPackages asks object_id('dbo.sysdtspackages') in the database it is connected to
-insert into sysobjects values (1001, 'sysdtspackages', 1, 'U ', 'U ', 0, 0, 2);

@@ -80,6 +80,8 @@ order by o.name, o.id, k.keyno";
 
             state.Source.Tables.Ready.WaitOne();
             state.Target.Tables.Ready.WaitOne();
+            state.Source.Views.Ready.WaitOne();
+            state.Target.Views.Ready.WaitOne();
             state.Source.PKs.Ready.WaitOne();
             state.Target.PKs.Ready.WaitOne();
             

@@ -10,14 +10,14 @@ namespace MetadataCompare.BusinessLogic.SqlComparer
             @"
 SELECT id, user_name(uid) [schema], name, type, OBJECTPROPERTY(id, 'ExecIsAnsiNullsOn') ExecIsAnsiNullsOn, OBJECTPROPERTY(id, 'ExecIsQuotedIdentOn') ExecIsQuotedIdentOn
 FROM sysobjects WITH (NOLOCK)
-WHERE type in ('AF','FS','FT','PC','TA') and  OBJECTPROPERTY(id, 'IsMsShipped') = 0
+WHERE type in ('P','FN','IF','TF','V','TR','AF','FS','FT','PC','TA') and  OBJECTPROPERTY(id, 'IsMsShipped') = 0
 ORDER BY type, name, [schema]";
 
         private const string sqlGetCodedObjects2005 =
             @"
 SELECT id, schema_name(uid) [schema], name, type, OBJECTPROPERTY(id, 'ExecIsAnsiNullsOn') ExecIsAnsiNullsOn, OBJECTPROPERTY(id, 'ExecIsQuotedIdentOn') ExecIsQuotedIdentOn
 FROM sysobjects WITH (NOLOCK)
-WHERE type in ('AF','FS','FT','PC','TA') and  OBJECTPROPERTY(id, 'IsMsShipped') = 0
+WHERE type in ('P','FN','IF','TF','V','TR','AF','FS','FT','PC','TA') and  OBJECTPROPERTY(id, 'IsMsShipped') = 0
 ORDER BY type, name, [schema]";
         readonly bool skipTriggers;
 

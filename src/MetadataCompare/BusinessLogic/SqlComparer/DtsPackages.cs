@@ -14,7 +14,7 @@ INNER JOIN (SELECT [name], [id], MAX([createdate]) AS [createdate] FROM msdb.dbo
 ON T1.[id] = T2.[id] AND T1.[createdate] = T2.[createdate]
 ORDER BY T1.name";
         private const String sqlChekIfExistsDtsPackages =
-            "select object_id('dbo.sysdtspackages')";
+            "select object_id('msdb.dbo.sysdtspackages')";
 
         public override void QueryData(GlobalState state, System.IO.StreamWriter sourceLogWriter, System.IO.StreamWriter targetLogWriter)
         {
