@@ -75,12 +75,12 @@ ORDER BY type, name, [schema]";
                     Config.ConfigureCommand(command);
                     using (OleDbDataReader reader = command.ExecuteReader())
                     {
-                        int[] iSeq = WriteHeaders(logWriter, reader);
+                        int[] lengths = WriteHeaders(logWriter, reader);
 
                         StringBuilder info = new StringBuilder();
                         while (reader.Read())
                         {
-                            WriteRecords(logWriter, iSeq, reader, dbState);
+                            WriteRecords(logWriter, lengths, reader, dbState);
                             int id = GetInt32(reader, "id");
                             string schema = GetString(reader, "schema");
                             string name = GetString(reader, "name");

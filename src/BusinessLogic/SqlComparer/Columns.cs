@@ -154,14 +154,14 @@ order by o.uid, o.name, c.colorder";
                     Config.ConfigureCommand(command);
                     using (OleDbDataReader reader = command.ExecuteReader())
                     {
-                        int[] iSeq = WriteHeaders(logWriter, reader);
+                        int[] lengths = WriteHeaders(logWriter, reader);
                         int rId = 0;
                         int fId = 0;
                         int oldId = 0;
                         while (reader.Read())
                         {
                             rId++;
-                            WriteRecords(logWriter, iSeq, reader, dbState);
+                            WriteRecords(logWriter, lengths, reader, dbState);
                             int uid = GetInt32(reader, "uid");
                             string uidName = dbState.ResolveUserId(uid);
                             string tablename = GetString(reader, "tablename");

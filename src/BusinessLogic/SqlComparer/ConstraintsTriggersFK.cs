@@ -67,13 +67,13 @@ order by o.name, o.id, c.name asc";
                     Config.ConfigureCommand(cmd);
                     using (OleDbDataReader rd = cmd.ExecuteReader())
                     {
-                        var fieldOrd = WriteHeaders(logWriter, rd);
+                        var lengths = WriteHeaders(logWriter, rd);
 
                         // the parents' names come from Tables, which is loaded in parallel
                         dbState.Tables.Ready.WaitOne();
                         while (rd.Read())
                         {
-                            WriteRecords(logWriter, fieldOrd, rd, dbState);
+                            WriteRecords(logWriter, lengths, rd, dbState);
 
                             int id = GetInt32(rd, "id");
 

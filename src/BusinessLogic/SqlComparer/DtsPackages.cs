@@ -64,10 +64,10 @@ ORDER BY T1.name";
                     Config.ConfigureCommand(command);
                     using (OleDbDataReader reader = command.ExecuteReader())
                     {
-                        int[] iSeq = WriteHeaders(logWriter, reader);
+                        int[] lengths = WriteHeaders(logWriter, reader);
                         while (reader.Read())
                         {
-                            WriteRecords(logWriter, iSeq, reader, dbState);
+                            WriteRecords(logWriter, lengths, reader, dbState);
                             string name = GetString(reader, "name");
                             string owner = GetString(reader, "owner");
                             dbState.DtsPackages[name] = owner;

@@ -164,7 +164,7 @@ order by OBJECT_SCHEMA_NAME(o.id, DB_ID()), o.name, i.name, k.keyno, c.name";
                     Config.ConfigureCommand(comm);
                     using (OleDbDataReader rdr = comm.ExecuteReader())
                     {
-                        int[] columnOrdinals = WriteHeaders(logWriter, rdr);
+                        int[] lengths = WriteHeaders(logWriter, rdr);
                         int prevId = 0;
                         string curParentName = null;
                         string curIndexName = null;
@@ -174,7 +174,7 @@ order by OBJECT_SCHEMA_NAME(o.id, DB_ID()), o.name, i.name, k.keyno, c.name";
                         
                         while (rdr.Read())
                         {
-                            WriteRecords(logWriter, columnOrdinals, rdr, dbState);
+                            WriteRecords(logWriter, lengths, rdr, dbState);
 
                             int curId     = GetInt32(rdr, "id");
                             string parentName = GetString(rdr, "parent_name");

@@ -74,10 +74,10 @@ order by srvname";
                     Config.ConfigureCommand(comm);
                     using (OleDbDataReader rdr = comm.ExecuteReader())
                     {
-                        int[] columnOrdinals = WriteHeaders(logWriter, rdr);
+                        int[] lengths = WriteHeaders(logWriter, rdr);
                         while (rdr.Read())
                         {
-                            WriteRecords(logWriter, columnOrdinals, rdr, dbState);
+                            WriteRecords(logWriter, lengths, rdr, dbState);
 
                             string srvName = GetString(rdr, "srvname");
                             bool rpc = GetBool(rdr, "rpc");

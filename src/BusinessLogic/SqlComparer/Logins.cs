@@ -63,10 +63,10 @@ order by name, dbname";
                     Config.ConfigureCommand(comm);
                     using (OleDbDataReader rdr = comm.ExecuteReader())
                     {
-                        int[] columnOrdinals = WriteHeaders(logWriter, rdr);
+                        int[] lengths = WriteHeaders(logWriter, rdr);
                         while (rdr.Read())
                         {
-                            WriteRecords(logWriter, columnOrdinals, rdr, dbState);
+                            WriteRecords(logWriter, lengths, rdr, dbState);
 
                             string loginName = GetString(rdr, "name");
                             string dbName = GetString(rdr, "dbname");

@@ -154,13 +154,13 @@ order by o.name, o.id, k.keyno";
                     Config.ConfigureCommand(comm);
                     using (OleDbDataReader rdr = comm.ExecuteReader())
                     {
-                        int[] columnOrdinals = WriteHeaders(logWriter, rdr);
+                        int[] lengths = WriteHeaders(logWriter, rdr);
                         int prevId = 0;
                         string indexName = null;
                         StringBuilder fieldList = new StringBuilder();
                         while (rdr.Read())
                         {
-                            WriteRecords(logWriter, columnOrdinals, rdr, dbState);
+                            WriteRecords(logWriter, lengths, rdr, dbState);
 
                             int curId = GetInt32(rdr, "id");
                             int parentObj = GetInt32(rdr, "parent_obj");

@@ -108,11 +108,11 @@ order by o.name, o.id, grantor, grantee, [type], privilege";
                     Config.ConfigureCommand(cmd);
                     using (OleDbDataReader rd = cmd.ExecuteReader())
                     {
-                        var fieldOrd = WriteHeaders(logWriter, rd);
+                        var lengths = WriteHeaders(logWriter, rd);
 
                         while (rd.Read())
                         {
-                            WriteRecords(logWriter, fieldOrd, rd, dbState);
+                            WriteRecords(logWriter, lengths, rd, dbState);
 
                             int id = GetInt32(rd, "id");
 

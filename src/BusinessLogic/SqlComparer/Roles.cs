@@ -71,11 +71,11 @@ ORDER by g.name, u.name";
                     Config.ConfigureCommand(comm);
                     using (OleDbDataReader rdr = comm.ExecuteReader())
                     {
-                        int[] columnOrdinals = WriteHeaders(logWriter, rdr);
+                        int[] lengths = WriteHeaders(logWriter, rdr);
 
                         while (rdr.Read())
                         {
-                            WriteRecords(logWriter, columnOrdinals, rdr, dbState);
+                            WriteRecords(logWriter, lengths, rdr, dbState);
 
                             string groupName  = GetString(rdr, "GroupName");
                             string memberName = GetString(rdr, "MemberName");

@@ -76,14 +76,14 @@ order by name, uid";
                     Config.ConfigureCommand(cmd);
                     using (OleDbDataReader rd = cmd.ExecuteReader())
                     {
-                        var fieldOrd = WriteHeaders(logWriter, rd);
+                        var lengths = WriteHeaders(logWriter, rd);
                         int count = 0;
                         StringBuilder sb = new StringBuilder();
 
                         while (rd.Read())
                         {
                             count++;
-                            WriteRecords(logWriter, fieldOrd, rd, dbState);
+                            WriteRecords(logWriter, lengths, rd, dbState);
 
                             int id = GetInt32(rd, "id");
                             int uid = GetInt32(rd, "uid");

@@ -92,11 +92,11 @@ order by name, uid";
                     Config.ConfigureCommand(cmd);
                     using (OleDbDataReader rd = cmd.ExecuteReader())
                     {
-                        var fieldOrd = WriteHeaders(logWriter, rd);
+                        var lengths = WriteHeaders(logWriter, rd);
 
                         while (rd.Read())
                         {
-                            WriteRecords(logWriter, fieldOrd, rd, null);
+                            WriteRecords(logWriter, lengths, rd, null);
 
                             DbUser user = new DbUser()
                                               {
@@ -134,11 +134,11 @@ order by name, uid";
 
                     using (OleDbDataReader rd = cmd.ExecuteReader())
                     {
-                        var fieldOrd = WriteHeaders(logWriter, rd);
+                        var lengths = WriteHeaders(logWriter, rd);
 
                         while (rd.Read())
                         {
-                            WriteRecords(logWriter, fieldOrd, rd, null);
+                            WriteRecords(logWriter, lengths, rd, null);
 
                             int schemaId = GetInt32(rd, "schema_id");
                             string name = GetString(rd, "name");
