@@ -13,7 +13,7 @@ namespace MetadataCompare.BusinessLogic
         public readonly DictionaryAsync<string, string> TablesProperties = new DictionaryAsync<string, string>();
         public readonly DictionaryAsync<string, string> PKs = new DictionaryAsync<string, string>();
         public readonly DictionaryAsync<string, string> LinkedServers = new DictionaryAsync<string, string>();
-        public readonly DictionaryAsync<string, HashSet<string>> ChildObjets = new DictionaryAsync<string, HashSet<string>>();        
+        public readonly DictionaryAsync<string, HashSet<string>> ChildObjects = new DictionaryAsync<string, HashSet<string>>();        
         public readonly DictionaryAsync<string, HashSet<string>> Privileges = new DictionaryAsync<string, HashSet<string>>();
         public readonly DictionaryAsync<string, long> Rows = new DictionaryAsync<string, long>();
         public readonly Dictionary<string, System.Tuple<long, string>> ActualRows = new Dictionary<string, System.Tuple<long, string>>();

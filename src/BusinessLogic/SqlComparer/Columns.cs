@@ -222,7 +222,7 @@ order by o.uid, o.name, c.colorder";
                                 {
                                     defaultDefinition = defaultDefinition.Substring(defaultDefinition.IndexOf(" as ", prefix.Length, System.StringComparison.InvariantCultureIgnoreCase) + 4);
                                 }
-                                string sdef = RemoveQoutesAndParentesis(defaultDefinition);
+                                string sdef = RemoveQuotesAndParentheses(defaultDefinition);
                                 if (String.Compare(sdef, "null", true) == 0)
                                     sdef = "NULL";
                                 sdef = Clean(sdef);
@@ -232,7 +232,7 @@ order by o.uid, o.name, c.colorder";
                             if (computedColumnDefinition != "")
                             {
 
-                                colData += " " + Clean(RemoveQoutesAndParentesis(computedColumnDefinition));
+                                colData += " " + Clean(RemoveQuotesAndParentheses(computedColumnDefinition));
                             }
 
                             if (!dbState.Columns.TryGetValue(key, out var columns))
@@ -250,7 +250,7 @@ order by o.uid, o.name, c.colorder";
             dbState.Columns.Ready.Set();
         }
 
-        private string RemoveQoutesAndParentesis(string text)
+        private string RemoveQuotesAndParentheses(string text)
         {
             while(true)
             {

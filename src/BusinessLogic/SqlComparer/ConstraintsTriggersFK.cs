@@ -19,23 +19,23 @@ order by o.name, o.id, c.name asc";
         public override void QueryData(GlobalState state, StreamWriter sourceLogWriter, StreamWriter targetLogWriter)
         {
             RunInParallel(
-                () => { this.GetDependantObjets(state.Source, sourceLogWriter); },
-                () => { this.GetDependantObjets(state.Target, targetLogWriter); }
+                () => { this.GetDependantObjects(state.Source, sourceLogWriter); },
+                () => { this.GetDependantObjects(state.Target, targetLogWriter); }
             );
         }
 
         public override bool Compare(GlobalState state)
         {
             // wait untill ready
-            state.Source.ChildObjets.Ready.WaitOne();
-            state.Target.ChildObjets.Ready.WaitOne();
+            state.Source.ChildObjects.Ready.WaitOne();
+            state.Target.ChildObjects.Ready.WaitOne();
 
             bool ok = true;
             // loop
-            foreach (var uid in state.Source.ChildObjets)
+            foreach (var uid in state.Source.ChildObjects)
             {
                 HashSet<string> listTargetValues;
-                if (state.Target.ChildObjets.TryGetValue(uid.Key, out listTargetValues))
+                if (state.Target.ChildObjects.TryGetValue(uid.Key, out listTargetValues))
                 {
                     bool match = true;
 
@@ -56,7 +56,7 @@ order by o.name, o.id, c.name asc";
             return ok;
         }
 
-        private void GetDependantObjets(DatabaseState dbState, StreamWriter logWriter)
+        private void GetDependantObjects(DatabaseState dbState, StreamWriter logWriter)
         {
             using (OleDbConnection conn = new OleDbConnection(dbState.Conn))
             {
@@ -86,21 +86,21 @@ order by o.name, o.id, c.name asc";
                             string name = GetString(rd, "name");
                             string xType = GetString(rd, "xtype");
 
-                            // Add DependantObjets
-                            HashSet<string> listDependantObjets;
-                            if (!dbState.ChildObjets.TryGetValue(parentTableName, out listDependantObjets))
+                            // Add DependantObjects
+                            HashSet<string> listDependantObjects;
+                            if (!dbState.ChildObjects.TryGetValue(parentTableName, out listDependantObjects))
                             {
-                                listDependantObjets = new HashSet<string>();
-                                dbState.ChildObjets[parentTableName] = listDependantObjets;
+                                listDependantObjects = new HashSet<string>();
+                                dbState.ChildObjects[parentTableName] = listDependantObjects;
                             }
 
-                            listDependantObjets.Add(name + " (" + xType + ")");
+                            listDependantObjects.Add(name + " (" + xType + ")");
                         }
                     }
                 }
             }
 
-            dbState.ChildObjets.Ready.Set();
+            dbState.ChildObjects.Ready.Set();
         }
     }
 }

@@ -13,7 +13,7 @@ FROM msdb.dbo.sysdtspackages AS T1
 INNER JOIN (SELECT [name], [id], MAX([createdate]) AS [createdate] FROM msdb.dbo.sysdtspackages GROUP BY [name], [id]) AS T2
 ON T1.[id] = T2.[id] AND T1.[createdate] = T2.[createdate]
 ORDER BY T1.name";
-        private const String sqlChekIfExistsDtsPackages =
+        private const String sqlCheckIfExistsDtsPackages =
             "select object_id('msdb.dbo.sysdtspackages')";
 
         public override void QueryData(GlobalState state, System.IO.StreamWriter sourceLogWriter, System.IO.StreamWriter targetLogWriter)
@@ -50,7 +50,7 @@ ORDER BY T1.name";
             using (OleDbConnection conn = new OleDbConnection(dbState.Conn))
             {
                 conn.Open();
-                using (OleDbCommand command = new OleDbCommand(sqlChekIfExistsDtsPackages, conn))
+                using (OleDbCommand command = new OleDbCommand(sqlCheckIfExistsDtsPackages, conn))
                 {
                     Config.ConfigureCommand(command);
                     if (Convert.ToString(command.ExecuteScalar()) == string.Empty)

@@ -50,11 +50,11 @@ order by o.name, o.uid";
 
             if (!noCount)
             {
-                ExecureRowCountsIfNeeded(state);
+                ExecuteRowCountsIfNeeded(state);
             }
         }
 
-        public void ExecureRowCountsIfNeeded(GlobalState state)
+        public void ExecuteRowCountsIfNeeded(GlobalState state)
         {
             state.Source.Rows.Ready.WaitOne();
             state.Target.Rows.Ready.WaitOne();
