@@ -61,16 +61,16 @@ ORDER BY type, name, [schema]";
 
         void GetCodeObjects(DatabaseState dbState, System.IO.StreamWriter logWriter)
         {
-            string SQL;
+            string sql;
             if (dbState.ServerVersion < 90)
-                SQL = sqlGetCodedObjects2000;
+                sql = sqlGetCodedObjects2000;
             else
-                SQL = sqlGetCodedObjects2005;
+                sql = sqlGetCodedObjects2005;
 
             using (OleDbConnection conn = new OleDbConnection(dbState.Conn))
             {
                 conn.Open();
-                using (OleDbCommand command = new OleDbCommand(SQL, conn))
+                using (OleDbCommand command = new OleDbCommand(sql, conn))
                 {
                     Config.ConfigureCommand(command);
                     using (OleDbDataReader reader = command.ExecuteReader())

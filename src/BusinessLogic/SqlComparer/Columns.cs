@@ -98,19 +98,19 @@ order by o.uid, o.name, c.colorder";
             bool ok = true;
             foreach (var table in state.Source.Columns)
             {
-                Dictionary<string, KeyValuePair<int, string>> colDic2;
-                if (state.Target.Columns.TryGetValue(table.Key, out colDic2))
+                Dictionary<string, KeyValuePair<int, string>> targetColumns;
+                if (state.Target.Columns.TryGetValue(table.Key, out targetColumns))
                 {
                         bool eq = true;
-                        if (table.Value.Count() != colDic2.Values.Count())
+                        if (table.Value.Count() != targetColumns.Values.Count())
                         {
-                            ok &= Logger.CompareResult(state, table.Key, "Mismatch in Number of Columns", table.Value.Count(), colDic2.Values.Count());
+                            ok &= Logger.CompareResult(state, table.Key, "Mismatch in Number of Columns", table.Value.Count(), targetColumns.Values.Count());
                             eq = false;
                         }
                         foreach (var col1 in table.Value)
                         {
                             KeyValuePair<int, string> col2;
-                            if (!colDic2.TryGetValue(col1.Key, out col2))
+                            if (!targetColumns.TryGetValue(col1.Key, out col2))
                             {
                                 ok &= Logger.CompareResult(state, table.Key, "Missing Column (" + col1.Key + ")", null, null);
                                 eq = false;
@@ -121,7 +121,7 @@ order by o.uid, o.name, c.colorder";
                                 eq = false;
                             }
                         }
-                        foreach (var col2 in colDic2)
+                        foreach (var col2 in targetColumns)
                         {
                             KeyValuePair<int, string> col1;
 
@@ -155,12 +155,12 @@ order by o.uid, o.name, c.colorder";
                     using (OleDbDataReader reader = command.ExecuteReader())
                     {
                         int[] lengths = WriteHeaders(logWriter, reader);
-                        int rId = 0;
-                        int fId = 0;
+                        int count = 0;
+                        int colPos = 0;
                         int oldId = 0;
                         while (reader.Read())
                         {
-                            rId++;
+                            count++;
                             WriteRecords(logWriter, lengths, reader, dbState);
                             int uid = GetInt32(reader, "uid");
                             string uidName = dbState.ResolveUserId(uid);
@@ -203,12 +203,12 @@ order by o.uid, o.name, c.colorder";
                                 collation = dbState.DatabaseCollation;
                             if (oldId != id)
                             {
-                                fId = 0;
+                                colPos = 0;
                                 oldId = id;
                             }
-                            fId++;
+                            colPos++;
                             string colData = string.Format("{6}: ColPos {0} - ColName {1} - Type {2} - Length {3} - Xscale {4} - Collation {5}",
-                                                            fId, colname, typename, length == -1 ? "MAX" : length.ToString(), xscale, collation, colname);
+                                                            colPos, colname, typename, length == -1 ? "MAX" : length.ToString(), xscale, collation, colname);
 
                             if (isnullable)
                                 colData = colData + " - NULL";
@@ -241,8 +241,8 @@ order by o.uid, o.name, c.colorder";
                                 dbState.Columns[key] = columns;
                             }
                             columns[colname] = new KeyValuePair<int, string>(colid, colData);
-                            if (rId % 10000 == 0)
-                                LogConsole.FastConsole.WriteLine("Columns read from " + dbState.ServerName + " " + dbState.DbName + ": " + rId.ToString("n0"));
+                            if (count % 10000 == 0)
+                                LogConsole.FastConsole.WriteLine("Columns read from " + dbState.ServerName + " " + dbState.DbName + ": " + count.ToString("n0"));
                         }
                     }
                 }

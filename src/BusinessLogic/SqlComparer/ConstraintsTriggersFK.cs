@@ -32,24 +32,24 @@ order by o.name, o.id, c.name asc";
 
             bool ok = true;
             // loop
-            foreach (var uid in state.Source.ChildObjects)
+            foreach (var parent in state.Source.ChildObjects)
             {
                 HashSet<string> listTargetValues;
-                if (state.Target.ChildObjects.TryGetValue(uid.Key, out listTargetValues))
+                if (state.Target.ChildObjects.TryGetValue(parent.Key, out listTargetValues))
                 {
                     bool match = true;
 
-                    foreach (string value in uid.Value)
+                    foreach (string value in parent.Value)
                     {
                         if (!listTargetValues.Contains(value))
                         {
-                            ok &= Logger.CompareResult(state, uid.Key, false, value);
+                            ok &= Logger.CompareResult(state, parent.Key, false, value);
                             match = false;
                         }
                     }
                     if (match)
                     {
-                        ok &= Logger.CompareResult(state, uid.Key, true, null);
+                        ok &= Logger.CompareResult(state, parent.Key, true, null);
                     }
                 }
             }

@@ -168,7 +168,7 @@ order by OBJECT_SCHEMA_NAME(o.id, DB_ID()), o.name, i.name, k.keyno, c.name";
                         int prevId = 0;
                         string curParentName = null;
                         string curIndexName = null;
-                        string indexDescription = "";
+                        string curFilterDefinition = "";
                         string filterDefinition = "";
                         StringBuilder fieldList = new StringBuilder();
                         
@@ -194,7 +194,7 @@ order by OBJECT_SCHEMA_NAME(o.id, DB_ID()), o.name, i.name, k.keyno, c.name";
                                         dbState.Indexes[curParentName] = index;
                                     }
 
-                                    index[curIndexName] = fieldList.ToString().Substring(2) + (indexDescription == "" ? "" : " WHERE " + Clean(indexDescription));
+                                    index[curIndexName] = fieldList.ToString().Substring(2) + (curFilterDefinition == "" ? "" : " WHERE " + Clean(curFilterDefinition));
                                 }
                                 prevId = curId;
                                 curIndexName = indexName;
@@ -204,7 +204,7 @@ order by OBJECT_SCHEMA_NAME(o.id, DB_ID()), o.name, i.name, k.keyno, c.name";
                                     throw new ArgumentException(string.Format("Index without table or view: {0} parentId {1}", indexName, curId));
                                 }
 
-                                indexDescription = filterDefinition;
+                                curFilterDefinition = filterDefinition;
                                 fieldList.Length = 0;
                             }
                             fieldList.Append(", " + fieldName);
@@ -220,7 +220,7 @@ order by OBJECT_SCHEMA_NAME(o.id, DB_ID()), o.name, i.name, k.keyno, c.name";
                                 dbState.Indexes[curParentName] = idx;
                             }
 
-                            idx[curIndexName] = fieldList.ToString().Substring(2) + (indexDescription.Length == 0 ? string.Empty : " WHERE " + Clean(indexDescription));
+                            idx[curIndexName] = fieldList.ToString().Substring(2) + (curFilterDefinition.Length == 0 ? string.Empty : " WHERE " + Clean(curFilterDefinition));
                         }
                     }
                 }

@@ -156,7 +156,7 @@ order by o.name, o.id, k.keyno";
                     {
                         int[] lengths = WriteHeaders(logWriter, rdr);
                         int prevId = 0;
-                        string indexName = null;
+                        string curParentName = null;
                         StringBuilder fieldList = new StringBuilder();
                         while (rdr.Read())
                         {
@@ -165,7 +165,7 @@ order by o.name, o.id, k.keyno";
                             int curId = GetInt32(rdr, "id");
                             int parentObj = GetInt32(rdr, "parent_obj");
                             string parentName = GetString(rdr, "parent_name");
-                            string pkName = GetString(rdr, "name");
+                            string columnName = GetString(rdr, "name");
                             GetInt32(rdr, "keyno");
                             bool isDesc = GetBool(rdr, "isDescending");
 
@@ -173,7 +173,7 @@ order by o.name, o.id, k.keyno";
                             {
                                 if (prevId != 0)
                                 {
-                                    dbState.PKs[indexName] = fieldList.ToString().Substring(2);
+                                    dbState.PKs[curParentName] = fieldList.ToString().Substring(2);
                                 }
                                 prevId = curId;
                                 if (!calledWaitOne)
@@ -181,27 +181,27 @@ order by o.name, o.id, k.keyno";
                                     dbState.Tables.Ready.WaitOne();
                                     calledWaitOne = true;
                                 }
-                                if (!dbState.Tables.TryGetValue(parentObj, out indexName))
+                                if (!dbState.Tables.TryGetValue(parentObj, out curParentName))
                                 {
                                     if (!calledWaitOneViews)
                                     {
                                         dbState.Views.Ready.WaitOne();
                                         calledWaitOneViews = true;
                                     }
-                                    if (!dbState.Views.TryGetValue(parentObj, out indexName))
+                                    if (!dbState.Views.TryGetValue(parentObj, out curParentName))
                                     {
-                                        indexName = parentName;
+                                        curParentName = parentName;
                                     }
                                 }
                                 fieldList.Length = 0;
                             }
-                            fieldList.Append(", " + pkName);
+                            fieldList.Append(", " + columnName);
                             if (isDesc)
                                 fieldList.Append(" DESC");
                         }
                         if (prevId != 0)
                         {
-                            dbState.PKs[indexName] = fieldList.ToString().Substring(2);
+                            dbState.PKs[curParentName] = fieldList.ToString().Substring(2);
                         }
                     }
                 }

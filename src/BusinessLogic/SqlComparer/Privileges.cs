@@ -60,34 +60,34 @@ order by o.name, o.id, grantor, grantee, [type], privilege";
             state.Source.Privileges.Ready.WaitOne();
             state.Target.Privileges.Ready.WaitOne();
 
-            foreach (var key in state.Source.Privileges)
+            foreach (var item in state.Source.Privileges)
             {
-                if (key.Key == "syslogins")
+                if (item.Key == "syslogins")
                 {
                     continue;
                 }
 
-                if (key.Key == "sysoledbusers")
+                if (item.Key == "sysoledbusers")
                 {
                     continue;
                 }
 
                 HashSet<string> values;
-                if (state.Target.Privileges.TryGetValue(key.Key, out values))
+                if (state.Target.Privileges.TryGetValue(item.Key, out values))
                 {
                     bool match = true;
 
-                    foreach (string value in key.Value)
+                    foreach (string value in item.Value)
                     {
                         if (!values.Contains(value))
                         {
-                            ok &= Logger.CompareResult(state, key.Key, false, value);
+                            ok &= Logger.CompareResult(state, item.Key, false, value);
                             match = false;
                         }
                     }
                     if (match)
                     {
-                        ok &= Logger.CompareResult(state, key.Key, true, null);
+                        ok &= Logger.CompareResult(state, item.Key, true, null);
                     }
                 }
             }

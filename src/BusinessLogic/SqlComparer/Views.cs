@@ -58,9 +58,9 @@ order by name, uid";
                             int uid = GetInt32(rd, "uid");
                             string userName = dbState.ResolveUserId(uid);
 
-                            string tableName = GetString(rd, "name");
+                            string viewName = GetString(rd, "name");
 
-                            dbState.Views[id] = "[" + userName + "].[" + tableName + "]";
+                            dbState.Views[id] = "[" + userName + "].[" + viewName + "]";
                         }
                     }
                 }
