@@ -112,26 +112,24 @@ WHERE db.dbid = DB_ID()";
                 {
                     ThreadPool.QueueUserWorkItem(obj =>
                                                      {
-                                                         var thisState = state;
-                                                         var thisComparer = comparer;
                                                          try
                                                          {
-                                                             thisComparer.OutputPath = outputPath;
-                                                             using (StreamWriter sourceLogWriter = thisComparer.GetSourceStreamWriter(thisState.Source))
-                                                             using (StreamWriter targetLogWriter = thisComparer.GetTargetStreamWriter(thisState.Target))
+                                                             comparer.OutputPath = outputPath;
+                                                             using (StreamWriter sourceLogWriter = comparer.GetSourceStreamWriter(state.Source))
+                                                             using (StreamWriter targetLogWriter = comparer.GetTargetStreamWriter(state.Target))
                                                              {
-                                                                 thisComparer.QueryData(thisState, sourceLogWriter, targetLogWriter);
+                                                                 comparer.QueryData(state, sourceLogWriter, targetLogWriter);
                                                              }
                                                          }
                                                          catch (Exception e)
                                                          {
                                                              // The comparison waits for this comparer's data, which will not come:
                                                              // write the error into the Result file, as an error of the comparison is, and end the run
-                                                             lock (thisState.ResultLogWriter)
+                                                             lock (state.ResultLogWriter)
                                                              {
-                                                                 FastConsole.WriteLine("Error in " + thisComparer.GetType().Name + ": " + e.Message);
-                                                                 thisState.ResultLogWriter.Write(e.ToString());
-                                                                 thisState.ResultLogWriter.Flush();
+                                                                 FastConsole.WriteLine("Error in " + comparer.GetType().Name + ": " + e.Message);
+                                                                 state.ResultLogWriter.Write(e.ToString());
+                                                                 state.ResultLogWriter.Flush();
                                                              }
                                                              Environment.Exit(1);
                                                          }

@@ -28,10 +28,9 @@ ORDER BY type, name, [schema]";
 
         public override void QueryData(GlobalState state, System.IO.StreamWriter sourceLogWriter, System.IO.StreamWriter targetLogWriter)
         {
-            RunInParallel(new TaskDelegate[]{ 
-                ()=>GetCodeObjects(state.Source, sourceLogWriter), 
-                ()=>GetCodeObjects(state.Target, targetLogWriter) 
-            });
+            RunInParallel(
+                () => GetCodeObjects(state.Source, sourceLogWriter),
+                () => GetCodeObjects(state.Target, targetLogWriter));
         }
 
         public override bool Compare(GlobalState state)

@@ -85,10 +85,9 @@ order by o.uid, o.name, c.colorder";
 
         public override void QueryData(GlobalState state, System.IO.StreamWriter sourceLogWriter, System.IO.StreamWriter targetLogWriter)
         {
-            RunInParallel(new TaskDelegate[]{ 
-                ()=>GetColumns(state.Source, sourceLogWriter), 
-                ()=>GetColumns(state.Target, targetLogWriter) 
-            });
+            RunInParallel(
+                () => GetColumns(state.Source, sourceLogWriter),
+                () => GetColumns(state.Target, targetLogWriter));
         }
 
         public override bool Compare(GlobalState state)

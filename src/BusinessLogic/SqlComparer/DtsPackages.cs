@@ -18,10 +18,9 @@ ORDER BY T1.name";
 
         public override void QueryData(GlobalState state, System.IO.StreamWriter sourceLogWriter, System.IO.StreamWriter targetLogWriter)
         {
-            RunInParallel(new TaskDelegate[]{ 
-                ()=>GetDtsPackages(state.Source, sourceLogWriter),
-                ()=>GetDtsPackages(state.Target, targetLogWriter)
-            });
+            RunInParallel(
+                () => GetDtsPackages(state.Source, sourceLogWriter),
+                () => GetDtsPackages(state.Target, targetLogWriter));
         }
 
         public override bool Compare(GlobalState state)

@@ -64,11 +64,9 @@ order by OBJECT_SCHEMA_NAME(o.id, DB_ID()), o.name, i.name, k.keyno, c.name";
 
         public override void QueryData(GlobalState state, StreamWriter sourceLogWriter, StreamWriter targetLogWriter)
         {
-            RunInParallel(new TaskDelegate(
-                () =>
-                    GetIndexes(state.Source, sourceLogWriter)),
-                          new TaskDelegate(
-                              () => GetIndexes(state.Target, targetLogWriter)));
+            RunInParallel(
+                () => GetIndexes(state.Source, sourceLogWriter),
+                () => GetIndexes(state.Target, targetLogWriter));
         }
 
         public override bool Compare(GlobalState state)

@@ -22,8 +22,8 @@ order by srvname";
         public override void QueryData(GlobalState state, StreamWriter sourceLogWriter, StreamWriter targetLogWriter)
         {
             RunInParallel(
-                new TaskDelegate(() => GetLinkedServers(state.Source, sourceLogWriter)),
-                    new TaskDelegate(() => GetLinkedServers(state.Target, targetLogWriter)));
+                () => GetLinkedServers(state.Source, sourceLogWriter),
+                () => GetLinkedServers(state.Target, targetLogWriter));
         }
 
         public override bool Compare(GlobalState state)

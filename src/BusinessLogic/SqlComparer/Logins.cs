@@ -21,8 +21,8 @@ order by name, dbname";
         public override void QueryData(GlobalState state, StreamWriter sourceLogWriter, StreamWriter targetLogWriter)
         {
             RunInParallel(
-                    new TaskDelegate(() => GetLogins(state.Source, sourceLogWriter)),
-                    new TaskDelegate(() => GetLogins(state.Target, targetLogWriter)));
+                () => GetLogins(state.Source, sourceLogWriter),
+                () => GetLogins(state.Target, targetLogWriter));
         }
 
         public override bool Compare(GlobalState state)

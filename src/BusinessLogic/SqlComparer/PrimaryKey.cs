@@ -68,10 +68,9 @@ order by o.name, o.id, k.keyno";
 
         public override void QueryData(GlobalState state, StreamWriter sourceLogWriter, StreamWriter targetLogWriter)
         {
-            RunInParallel(new TaskDelegate(
-                () => GetPKs(state.Source, sourceLogWriter)),
-                    new TaskDelegate(
-                        () => GetPKs(state.Target, targetLogWriter)));
+            RunInParallel(
+                () => GetPKs(state.Source, sourceLogWriter),
+                () => GetPKs(state.Target, targetLogWriter));
         }
 
         public override bool Compare(GlobalState state)

@@ -21,10 +21,9 @@ ORDER by g.name, u.name";
 
         public override void QueryData(GlobalState state, StreamWriter sourceLogWriter, StreamWriter targetLogWriter)
         {
-            RunInParallel(new TaskDelegate(
-                () => GetUsersPerRole(state.Source, sourceLogWriter)),
-                 new TaskDelegate(
-                     () => GetUsersPerRole(state.Target, targetLogWriter)));
+            RunInParallel(
+                () => GetUsersPerRole(state.Source, sourceLogWriter),
+                () => GetUsersPerRole(state.Target, targetLogWriter));
         }
 
         public override bool Compare(GlobalState state)
